@@ -421,9 +421,9 @@ namespace Pitlane
 
             var nav = new FlowLayoutPanel {
                 Dock = DockStyle.Top, Height = 44, Padding = new Padding(14, 8, 14, 0), BackColor = Theme.Bg, WrapContents = false };
-            navEvents = Theme.Button(L.T("Events"));
-            navLiveries = Theme.Button(L.T("My liveries"));
-            navAddons = Theme.Button(L.T("Add-ons"));
+            navEvents = Theme.Button(L.T("Events"), false);
+            navLiveries = Theme.Button(L.T("My liveries"), false);
+            navAddons = Theme.Button(L.T("Add-ons"), false);
             navEvents.Click += (s, e) => ShowPage(0);
             navLiveries.Click += (s, e) => ShowPage(1);
             navAddons.Click += (s, e) => ShowPage(2);
@@ -1228,7 +1228,7 @@ namespace Pitlane
                         // Cancel stops every remaining item, not just this one, and makes the
                         // method return false, so a pending join is not started.
                         if (ch == PageChoice.Cancel) { ok = false; Status(L.T("Not installed: {0}.", it.Label)); break; }
-                        if (ch == PageChoice.Choose)
+                        if (ch == PageChoice.File)
                         {
                             try
                             {

@@ -26,7 +26,7 @@ namespace Pitlane
         /// </summary>
         private readonly HashSet<string> before;
 
-        private readonly Label state = Theme.Label(L.T("Waiting for the file…"), null, Theme.Warn);
+        private readonly Label state = Theme.Label(L.T("Waiting for the download…"), null, Theme.Warn);
         private readonly Timer timer = new Timer { Interval = 1000 };
 
         /// <summary>
