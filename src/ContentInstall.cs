@@ -90,17 +90,22 @@ namespace Pitlane
                             long done = have;
                             var shown = DateTime.MinValue;
                             int n;
-                            while ((n = await body.ReadAsync(buf, 0, buf.Length, cancel).ConfigureAwait(false)) > 0)
+                            try
                             {
-                                cancel.ThrowIfCancellationRequested();
-                                await f.WriteAsync(buf, 0, n, cancel).ConfigureAwait(false);
-                                done += n;
-                                if ((DateTime.UtcNow - shown).TotalMilliseconds < 300) continue;
-                                shown = DateTime.UtcNow;
-                                progress?.Report(total > 0
-                                    ? L.T("Downloading {0}: {1} of {2} ({3}%)", item.Label, Mb(done), Mb(total), done * 100 / total)
-                                    : L.T("Downloading {0}: {1}", item.Label, Mb(done)));
+                                while ((n = await body.ReadAsync(buf, 0, buf.Length, cancel).ConfigureAwait(false)) > 0)
+                                {
+                                    cancel.ThrowIfCancellationRequested();
+                                    await f.WriteAsync(buf, 0, n, cancel).ConfigureAwait(false);
+                                    done += n;
+                                    if ((DateTime.UtcNow - shown).TotalMilliseconds < 300) continue;
+                                    shown = DateTime.UtcNow;
+                                    progress?.Report(total > 0
+                                        ? L.T("Downloading {0}: {1} of {2} ({3}%)", item.Label, Mb(done), Mb(total), done * 100 / total)
+                                        : L.T("Downloading {0}: {1}", item.Label, Mb(done)));
+                                }
                             }
+                            // A connection that breaks off is told as a stop, below, where the length is known.
+                            catch (IOException) when (total > 0) { }
                             if (total > 0 && done < total)
                                 throw new IOException(L.T("The download of {0} stopped early; click Install again to continue it.", item.Label));
                         }
