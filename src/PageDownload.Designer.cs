@@ -39,7 +39,7 @@ namespace Pitlane
             cancel.Click += OnCancelClick;
             // The fallback is offered only when the server has its own copy.
             backup.Visible = ContentInstall.Usable(item.Url);
-            var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = true };
+            var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
             buttons.Controls.AddRange(new Control[] { open, choose, backup, cancel });
             var layout = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(16), FlowDirection = FlowDirection.TopDown, WrapContents = false };
             layout.Controls.AddRange(new Control[] { text, state, buttons });
