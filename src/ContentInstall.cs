@@ -106,6 +106,7 @@ namespace Pitlane
                             }
                             // A connection that breaks off is told as a stop, below, where the length is known.
                             catch (IOException) when (total > 0) { }
+                            cancel.ThrowIfCancellationRequested();
                             if (total > 0 && done < total)
                                 throw new IOException(L.T("The download of {0} stopped early; click Install again to continue it.", item.Label));
                         }

@@ -1257,7 +1257,7 @@ namespace Pitlane
                                 }
                             }
                         }
-                        // ch == Download, or the server's version was chosen for a bad page archive
+                        // ch == Backup, or the server's version was chosen for a bad page archive
                     }
                     else if (pageTried.Contains(it.Key) && ContentInstall.Usable(it.Url))
                     {

@@ -117,7 +117,8 @@ namespace Pitlane.Tests
             File.WriteAllText(old, "older");
             File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddHours(1));
             var item = new ContentItem { Kind = "track", Id = "pl_hill", Name = "Pitlane Hill", Page = s.Url + "/page/tracks/pl_hill" };
-            Assert.Equal(PageChoice.File, PageDownload.Ask(null, item, out var file));
+            string file = null;
+            Stub.Ui(() => Assert.Equal(PageChoice.File, PageDownload.Ask(null, item, out file)));
             Assert.Equal(Path.Combine(downloads, "pl_hill-mod.zip"), file);
         }
 

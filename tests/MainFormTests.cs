@@ -53,43 +53,52 @@ namespace Pitlane.Tests
         [Fact]
         public void Join_BuildsTheContentManagerLink()
         {
-            using (var f = new MainForm())
+            Stub.Ui(() =>
             {
-                var join = new JoinInfo { mode = "direct", label = "GT3", host = "127.0.0.1", port = 9600, http_port = 8081,
-                    car = "pl_gt3", skin = "red 1", track = "pl_ring/gp", name = "Test Driver", password = "a&b" };
-                int log = Stub.Log().Length;
-                Stub.Call(f, "StartJoin", join);
-                Assert.Equal("acmanager://race/online?ip=127.0.0.1&port=9600&httpPort=8081&car=pl_gt3&skin=red%201&track=pl_ring%2Fgp"
-                    + "&name=Test%20Driver&plainPassword=a%26b", Stub.Opened(log, u => u.StartsWith("acmanager:")));
+                using (var f = new MainForm())
+                {
+                    var join = new JoinInfo { mode = "direct", label = "GT3", host = "127.0.0.1", port = 9600, http_port = 8081,
+                        car = "pl_gt3", skin = "red 1", track = "pl_ring/gp", name = "Test Driver", password = "a&b" };
+                    int log = Stub.Log().Length;
+                    Stub.Call(f, "StartJoin", join);
+                    Assert.Equal("acmanager://race/online?ip=127.0.0.1&port=9600&httpPort=8081&car=pl_gt3&skin=red%201&track=pl_ring%2Fgp"
+                        + "&name=Test%20Driver&plainPassword=a%26b", Stub.Opened(log, u => u.StartsWith("acmanager:")));
 
-                // The race server address from Settings wins; the join page mode passes only the address.
-                Stub.Field<Settings>(f, "settings").JoinHost = "127.0.0.2";
-                join.mode = "join";
-                log = Stub.Log().Length;
-                Stub.Call(f, "StartJoin", join);
-                Assert.Equal("acmanager://race/online/join?ip=127.0.0.2&httpPort=8081", Stub.Opened(log, u => u.StartsWith("acmanager:")));
-            }
+                    // The race server address from Settings wins; the join page mode passes only the address.
+                    Stub.Field<Settings>(f, "settings").JoinHost = "127.0.0.2";
+                    join.mode = "join";
+                    log = Stub.Log().Length;
+                    Stub.Call(f, "StartJoin", join);
+                    Assert.Equal("acmanager://race/online/join?ip=127.0.0.2&httpPort=8081", Stub.Opened(log, u => u.StartsWith("acmanager:")));
+                }
+            });
         }
 
         [Fact]
         public void Settings_NewAddressSignsOut()
         {
-            var st = Settings.Load();
-            st.Server = "http://127.0.0.1:2"; st.AcFolder = Stub.GameDir; st.SetToken("plc_old"); st.Save();
-            using (var f = new MainForm())
-            using (var t = new Timer { Interval = 300 })
+            using (var s = new Stub())
             {
-                t.Tick += delegate
+                bool? saved = null;
+                s.RunMainForm(f =>
                 {
-                    var dlg = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
-                    if (dlg == null) return;
-                    dlg.Controls[0].Controls.OfType<TextBox>().First().Text = "http://127.0.0.1:1";
-                    dlg.AcceptButton.PerformClick();
-                };
-                t.Start();
-                Assert.True((bool)Stub.Call(f, "ShowSettings"));
+                    if (saved != null || Stub.Field<Me>(f, "me") == null) return saved != null;
+                    var t = new Timer { Interval = 300 };
+                    t.Tick += delegate
+                    {
+                        var dlg = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+                        if (dlg == null) return;
+                        t.Dispose();
+                        dlg.Controls[0].Controls.OfType<TextBox>().First().Text = "http://127.0.0.1:1";
+                        dlg.AcceptButton.PerformClick();
+                    };
+                    t.Start();
+                    saved = (bool)Stub.Call(f, "ShowSettings");
+                    return true;
+                });
+                Assert.True(saved);
             }
-            st = Settings.Load();
+            var st = Settings.Load();
             Assert.Equal(("http://127.0.0.1:1", ""), (st.Server, st.GetToken()));
         }
     }

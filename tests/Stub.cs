@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -122,6 +124,28 @@ namespace Pitlane.Tests
             return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(o, args);
         }
 
+        static readonly BlockingCollection<Action> ui = UiThread();
+
+        static BlockingCollection<Action> UiThread()
+        {
+            var queue = new BlockingCollection<Action>();
+            var t = new Thread(() => { foreach (var a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return queue;
+        }
+
+        /// <summary>
+        /// Runs window work on one thread for the whole run, as the program has one UI thread: Mono's
+        /// WinForms posts awaited continuations to the thread that first used it.
+        /// </summary>
+        public static void Ui(Action work)
+        {
+            var done = new TaskCompletionSource<bool>();
+            ui.Add(() => { try { work(); done.SetResult(true); } catch (Exception e) { done.SetException(e); } });
+            done.Task.GetAwaiter().GetResult();
+        }
+
         /// <summary>Runs the main window, signed in to this server, until `done` holds or the time is up.</summary>
         public void RunMainForm(Func<MainForm, bool> done, int seconds = 40)
         {
@@ -130,14 +154,17 @@ namespace Pitlane.Tests
             st.AcFolder = "";
             st.SetToken(Token);
             st.Save();
-            using (var f = new MainForm())
-            using (var t = new System.Windows.Forms.Timer { Interval = 200 })
+            Ui(() =>
             {
-                var end = DateTime.UtcNow.AddSeconds(seconds);
-                t.Tick += delegate { if (done(f) || DateTime.UtcNow > end) { t.Stop(); f.Close(); } };
-                t.Start();
-                Application.Run(f);
-            }
+                using (var f = new MainForm())
+                using (var t = new System.Windows.Forms.Timer { Interval = 200 })
+                {
+                    var end = DateTime.UtcNow.AddSeconds(seconds);
+                    t.Tick += delegate { if (done(f) || DateTime.UtcNow > end) { t.Stop(); f.Close(); } };
+                    t.Start();
+                    Application.Run(f);
+                }
+            });
         }
     }
 }
