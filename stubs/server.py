@@ -225,8 +225,7 @@ class Handler(BaseHTTPRequestHandler):
         for k, v in (headers or {}).items():
             self.send_header(k, v)
         self.end_headers()
-        if self.command != 'HEAD':
-            self.wfile.write(body)
+        self.wfile.write(body)
 
     def page(self, title, text):
         self.send(200, '<!doctype html><meta charset=utf-8><title>%s</title><h1>%s</h1><p>%s</p>'
@@ -255,9 +254,6 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(part[:stop] if stop else part)
         if stop:
             self.close_connection = True
-
-    def do_HEAD(self):
-        self.do_GET()
 
     def do_GET(self):
         self.route('GET')
