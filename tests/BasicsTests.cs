@@ -23,12 +23,12 @@ namespace Pitlane.Tests
         [Fact]
         public void Settings_KeepTheirFieldsAndToken_CorruptFileGivesDefaults()
         {
-            var s = new Settings { Server = "http://127.0.0.1:9", JoinHost = "10.0.0.1", AutoUpdate = false, Language = "it" };
+            var s = new Settings { Server = "http://127.0.0.1:9", JoinHost = "127.0.0.3", AutoUpdate = false, Language = "it" };
             s.SetToken("plc_secret");
             s.Save();
             Assert.DoesNotContain("plc_secret", File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PitlaneClient", "settings.json")));
             var back = Settings.Load();
-            Assert.Equal(("http://127.0.0.1:9", "10.0.0.1", false, "it", "plc_secret"), (back.Server, back.JoinHost, back.AutoUpdate, back.Language, back.GetToken()));
+            Assert.Equal(("http://127.0.0.1:9", "127.0.0.3", false, "it", "plc_secret"), (back.Server, back.JoinHost, back.AutoUpdate, back.Language, back.GetToken()));
 
             File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PitlaneClient", "settings.json"), "{broken");
             Assert.Equal(Settings.DefaultServer, Settings.Load().ServerUrl);
