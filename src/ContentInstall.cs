@@ -121,11 +121,10 @@ namespace Pitlane
                     foreach (var e in zip.Entries)
                     {
                         var name = e.FullName.Replace('\\', '/');
+                        if (!Safe(name)) throw new InvalidDataException(L.T("The download of {0} has an unsafe file name: {1}", item.Label, e.FullName));
                         var top = name.Split('/')[0];
                         if (top != item.Id) throw new InvalidDataException(L.T("The download of {0} contains \"{1}\", not only the folder {2}.", item.Label, top, item.Id));
-                        var rel = name.Substring(top.Length).TrimStart('/');
-                        if (!Safe(rel)) throw new InvalidDataException(L.T("The download of {0} has an unsafe file name: {1}", item.Label, e.FullName));
-                        files.Add((e, rel));
+                        files.Add((e, name.Substring(top.Length).TrimStart('/')));
                     }
                     if (files.Count == 0) throw new InvalidDataException(L.T("The download of {0} is empty.", item.Label));
                     Unpack(parent, item, files, progress, cancel);
