@@ -169,7 +169,7 @@ namespace Pitlane
             // attached twice.
             if (tray != null) return;
             tray = new NotifyIcon { Icon = Icon, Text = "Pitlane Client", Visible = true };
-            tray.BalloonTipClicked += async (s, e) => { BringForward(); await RefreshEvents(true); };
+            tray.BalloonTipClicked += async (s, e) => { BringForward(); Open(noticeUrl); noticeUrl = null; await RefreshEvents(true); };
             tray.Click += (s, e) => BringForward();
             FormClosed += (s, e) => { tray.Visible = false; tray.Dispose(); };
         }
@@ -373,8 +373,9 @@ namespace Pitlane
         {
             var header = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Theme.Box, Padding = new Padding(14, 8, 14, 8) };
             var logo = new PictureBox { Size = new Size(46, 46), Location = new Point(14, 9), SizeMode = PictureBoxSizeMode.Zoom };
-            using (var ls = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-                if (ls != null) logo.Image = Image.FromStream(ls);
+            // The image reads its stream as long as it lives, so the stream is not disposed.
+            var ls = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png");
+            if (ls != null) logo.Image = Image.FromStream(ls);
             var title = new FlowLayoutPanel {
                 AutoSize = true, Location = new Point(68, 14), BackColor = Color.Transparent, WrapContents = false };
             title.Controls.Add(Theme.Label("SYRIDEX", Theme.Brand));
@@ -894,6 +895,7 @@ namespace Pitlane
             {
                 notifiedVersion = info.version;
                 EnsureTray();
+                noticeUrl = null;   // this balloon has no page to open
                 tray.ShowBalloonTip(20000, L.T("Pitlane Client {0} is available", info.version),
                     canDo ? L.T("Click \"update now\" in the app to install it.") : L.T("Download it from the Pitlane website (Client app page)."),
                     ToolTipIcon.Info);
@@ -984,7 +986,10 @@ namespace Pitlane
         {
             using (var dlg = new SettingsForm(settings))
             {
-                if (dlg.ShowDialog(this) != DialogResult.OK) return false;
+                busy = true;   // no background refresh or sync while the dialog is open
+                var answer = dlg.ShowDialog(this);
+                busy = false;
+                if (answer != DialogResult.OK) return false;
                 // A token belongs to one server, so changing the server clears it.
                 bool serverChanged = dlg.Server != settings.ServerUrl;
                 settings.Server = dlg.Server;
@@ -1395,8 +1400,8 @@ namespace Pitlane
             {
                 try
                 {
-                    using (var fs = File.OpenRead(shot))
-                        preview.Image = Image.FromStream(fs);
+                    // The image reads its stream as long as it lives, so the stream is not disposed.
+                    preview.Image = Image.FromStream(new MemoryStream(File.ReadAllBytes(shot)));
                 }
                 catch (Exception) { }
             }

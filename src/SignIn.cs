@@ -33,8 +33,11 @@ namespace Pitlane
 
                 var deadline = DateTime.UtcNow.AddMinutes(10);
                 // Stopping the listener makes a pending Accept throw. The filter turns that into
-                // null only when cancellation was requested, and other failures propagate.
+                // null only when cancellation was requested or the ten minutes are up, and other
+                // failures propagate.
+                using (var timeout = new CancellationTokenSource(deadline - DateTime.UtcNow))
                 using (cancel.Register(listener.Stop))
+                using (timeout.Token.Register(listener.Stop))
                 {
                     while (DateTime.UtcNow < deadline)
                     {
@@ -43,7 +46,7 @@ namespace Pitlane
                         {
                             client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
                         }
-                        catch (Exception) when (cancel.IsCancellationRequested)
+                        catch (Exception) when (cancel.IsCancellationRequested || timeout.IsCancellationRequested)
                         {
                             return null;
                         }

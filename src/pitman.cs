@@ -167,7 +167,7 @@ namespace Pitlane {
                     }
                     // The body is parsed whatever the status, so a JSON reply with an error text
                     // reaches the user as that text; a body that doesn't parse, or parses to null,
-                    // falls back to the status code.
+                    // falls back to the status code, and so does a failure status with no error text.
                     UploadResult res = null;
                     try {
                         res = Json.Deserialize<UploadResult>(text);
@@ -178,6 +178,9 @@ namespace Pitlane {
                     }
                     if (!string.IsNullOrEmpty(res.error)) {
                         throw new ApiException(res.error);
+                    }
+                    if (!r.IsSuccessStatusCode) {
+                        throw new ApiException(L.T("Upload failed ({0}).", (int)r.StatusCode));
                     }
                     return res;
                 }

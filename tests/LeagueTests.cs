@@ -124,6 +124,18 @@ namespace Pitlane.Tests
             var big = new byte[1100 * 1024];
             new Random(1).NextBytes(big);
             Assert.Equal("The livery is too big for the server.", (await Assert.ThrowsAsync<ApiException>(() => api.UploadAsync("pl_cup", "Big", "", null, big))).Message);
+
+            // A failure status whose JSON body has no error text is a failure too.
+            var url = "http://127.0.0.1:" + Stub.FreePort() + "/";
+            using (var server = new System.Net.HttpListener { Prefixes = { url } })
+            {
+                server.Start();
+                var upload = new Api(url.TrimEnd('/'), s.Token).UploadAsync("pl_cup", "Blue Cup", "9", null, zip);
+                var c = await server.GetContextAsync();
+                c.Response.StatusCode = 500;
+                using (var w = new StreamWriter(c.Response.OutputStream)) w.Write("{}");
+                Assert.Equal("Upload failed (500).", (await Assert.ThrowsAsync<ApiException>(() => upload)).Message);
+            }
         }
 
         [Fact]

@@ -40,11 +40,13 @@ namespace Pitlane.Tests
                     if (!noticed && Stub.Field<string>(f, "noticeUrl") == "http://127.0.0.1:1/briefing")
                     {
                         noticed = true;
+                        Stub.Call(Stub.Field<NotifyIcon>(f, "tray"), "OnBalloonTipClicked", EventArgs.Empty);
                         s.Post("/stub/join", "{\"event\": \"gt3-sprint\"}");
                     }
                     return noticed && Stub.Log().Skip(log).Any(u => u.StartsWith("acmanager:"));
                 });
                 Assert.True(noticed);
+                Assert.NotNull(Stub.Opened(log, u => u == "http://127.0.0.1:1/briefing"));   // the balloon opens the notice's page
                 Assert.StartsWith("acmanager://race/online?ip=127.0.0.1&port=9600", Stub.Opened(log, u => u.StartsWith("acmanager:")));
                 Assert.Contains("\"gt3-sprint\": true", System.Text.Encoding.UTF8.GetString(s.Bytes("/stub/ready")));
             }

@@ -70,7 +70,7 @@ namespace Pitlane.Tests
             return d;
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
