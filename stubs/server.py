@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the league server (the Pitlane API that pitman.cs, SignIn and the download links
+"""Stand-in for the league server (the Pitlane API that Api.cs, SignIn and the download links
 call). Not the real server: Steam sign-in is not rebuilt (the link page hands out a token at once).
 Every answer is computed from the data folder (league.json and the files beside it) and the state
 this server writes there (state.json, uploads/). Serve a copy of stubs/data, never the repo's.
