@@ -91,15 +91,15 @@ namespace Pitlane
         /// </summary>
         static string StripBlock(string text, string id)
         {
-            var outn = new List<string>(); bool inb = false;
+            var kept = new List<string>(); bool inBlock = false;
             foreach (var ln in Lines(text))
             {
-                if (!inb && ln.StartsWith(Begin(id) + " ")) { inb = true; continue; }
-                if (inb) { if (ln.StartsWith(End(id))) inb = false; continue; }
-                outn.Add(ln);
+                if (!inBlock && ln.StartsWith(Begin(id) + " ")) { inBlock = true; continue; }
+                if (inBlock) { if (ln.StartsWith(End(id))) inBlock = false; continue; }
+                kept.Add(ln);
             }
-            while (outn.Count > 0 && outn[outn.Count - 1].Trim() == "") outn.RemoveAt(outn.Count - 1);
-            return string.Join("\r\n", outn);
+            while (kept.Count > 0 && kept[kept.Count - 1].Trim() == "") kept.RemoveAt(kept.Count - 1);
+            return string.Join("\r\n", kept);
         }
 
         public static AddonState State(AcFolder ac, Addon a)

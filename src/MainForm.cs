@@ -248,30 +248,30 @@ namespace Pitlane
                 // cars/tracks the player is missing: Kunos content comes from Steam, the rest is downloaded
                 var track = (j.track ?? "").Split('/');
                 var needed = new List<ContentItem>();
-                var foomod = new List<string>();
+                var fromSteam = new List<string>();
                 var noLink = new List<string>();
                 if (!ac.HasCar(j.car))
                 {
-                    if (j.car_kunos) foomod.Add(L.T("the car {0}", j.car));
+                    if (j.car_kunos) fromSteam.Add(L.T("the car {0}", j.car));
                     else if (ContentInstall.Usable(j.car_download) || ContentInstall.Usable(j.car_page))
                         needed.Add(new ContentItem { Kind = "car", Id = j.car, Name = j.car, Url = j.car_download, Page = j.car_page });
                     else noLink.Add(L.T("the car {0}", j.car));
                 }
                 if (track[0].Length > 0 && !ac.HasTrack(track[0], track.Length > 1 ? track[1] : ""))
                 {
-                    if (j.track_kunos) foomod.Add(L.T("the track {0}", track[0]));
+                    if (j.track_kunos) fromSteam.Add(L.T("the track {0}", track[0]));
                     else if (ContentInstall.Usable(j.track_download) || ContentInstall.Usable(j.track_page))
                         needed.Add(new ContentItem { Kind = "track", Id = track[0], Name = track[0], Url = j.track_download, Page = j.track_page });
                     else noLink.Add(L.T("the track {0}", track[0]));
                 }
                 // The blocking cases are reported before anything is downloaded, so the player is
                 // never asked to install content for a join that can't start anyway.
-                if (foomod.Count > 0)
+                if (fromSteam.Count > 0)
                 {
-                    Status(L.T(foomod.Count > 1
+                    Status(L.T(fromSteam.Count > 1
                         ? "Can't join {0}: {1} are Assetto Corsa / DLC content: install them with Steam."
                         : "Can't join {0}: {1} is Assetto Corsa / DLC content: install it with Steam.",
-                        j.label, string.Join(L.T(" and "), foomod)));
+                        j.label, string.Join(L.T(" and "), fromSteam)));
                     return;
                 }
                 if (noLink.Count > 0)
@@ -342,15 +342,15 @@ namespace Pitlane
                 }
             }
             catch (Exception ex) { Status(L.T("Could not look up the server address {0}: {1}", host, ex.Message)); return; }
-            // Text values go through Dv (URI escaping, null as empty). The ports are appended as
+            // Text values go through Escape (URI escaping, null as empty). The ports are appended as
             // they are. The password is only added when one is set; the non-direct mode only
             // passes the address and HTTP port.
             string url = j.mode == "direct"
-                ? "acmanager://race/online?ip=" + Dv(hostIp) + "&port=" + j.port + "&httpPort=" + j.http_port
-                    + "&car=" + Dv(j.car) + (string.IsNullOrEmpty(j.skin) ? "" : "&skin=" + Dv(j.skin))
-                    + "&track=" + Dv(j.track) + (string.IsNullOrEmpty(j.name) ? "" : "&name=" + Dv(j.name))
-                    + (string.IsNullOrEmpty(j.password) ? "" : "&plainPassword=" + Dv(j.password))
-                : "acmanager://race/online/join?ip=" + Dv(hostIp) + "&httpPort=" + j.http_port;
+                ? "acmanager://race/online?ip=" + Escape(hostIp) + "&port=" + j.port + "&httpPort=" + j.http_port
+                    + "&car=" + Escape(j.car) + (string.IsNullOrEmpty(j.skin) ? "" : "&skin=" + Escape(j.skin))
+                    + "&track=" + Escape(j.track) + (string.IsNullOrEmpty(j.name) ? "" : "&name=" + Escape(j.name))
+                    + (string.IsNullOrEmpty(j.password) ? "" : "&plainPassword=" + Escape(j.password))
+                : "acmanager://race/online/join?ip=" + Escape(hostIp) + "&httpPort=" + j.http_port;
             try
             {
                 // The acmanager: URL opens through the shell's protocol handler. Any exception is
@@ -1503,7 +1503,7 @@ namespace Pitlane
         /// <summary>
         /// Null becomes an empty value; everything else is URI-escaped for the acmanager URLs.
         /// </summary>
-        internal static string Dv(string v) { return Uri.EscapeDataString(v ?? ""); }
+        internal static string Escape(string v) { return Uri.EscapeDataString(v ?? ""); }
 
         private class Choice
         {
