@@ -79,7 +79,7 @@ namespace Pitlane
                 catch (Exception) { }
             }
             // The default install location is tried last, after every discovered library.
-            libs.Add(Path.Combine(@"C:\Program Files (x86)\Steam"));
+            libs.Add(@"C:\Program Files (x86)\Steam");
             // Duplicates are dropped ignoring case, and the first library holding a valid game
             // folder wins. "" means nothing was found.
             foreach (var lib in libs.Distinct(StringComparer.OrdinalIgnoreCase))

@@ -1,5 +1,3 @@
-using System;
-
 namespace Pitlane
 {
     public static partial class L

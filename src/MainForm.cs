@@ -435,7 +435,7 @@ namespace Pitlane
             updateLink.LinkClicked += async (s, e) =>
             {
                 if (newVersion != null && Updater.CanWrite()) await UpdateNow(newVersion, auto: false);
-                else Open((api?.BaseUrl) + "/client");
+                else Open(api?.BaseUrl + "/client");
             };
             var version = Theme.Label(L.T("Version {0}", Program.Version), null, Theme.Dim);
             version.Margin = new Padding(20, 7, 0, 0);
@@ -1357,11 +1357,8 @@ namespace Pitlane
             Cursor = Cursors.WaitCursor;   // folder scan of every car (mods included)
             try
             {
-                foreach (var c in ac.Cars())
-                {
-                    var car = c;
-                    carCombo.Items.Add(new Choice(car.Item1, car.Item2));
-                }
+                foreach (var car in ac.Cars())
+                    carCombo.Items.Add(new Choice(car.val, car.label));
             }
             finally { Cursor = Cursors.Default; }
         }
@@ -1372,11 +1369,8 @@ namespace Pitlane
             preview.Image = null;
             var car = carCombo.SelectedItem as Choice;
             if (car == null || ac == null) return;
-            foreach (var s in ac.Skins(car.Id))
-            {
-                var skin = s;
-                skinCombo.Items.Add(new Choice(skin.Item1, skin.Item2));
-            }
+            foreach (var skin in ac.Skins(car.Id))
+                skinCombo.Items.Add(new Choice(skin.val, skin.label));
         }
 
         private string SkinDir
@@ -1409,9 +1403,8 @@ namespace Pitlane
             // The name comes from skinname in ui_skin.json, or from the folder name when it has
             // none.
             nameBox.Text = AcFolder.UiName(ui, "skinname") ?? Path.GetFileName(dir);
-            // Setting Text is not limited by MaxLength, so the name is cut to the same 40
-            // characters here.
-            if (nameBox.Text.Length > 40) nameBox.Text = nameBox.Text.Substring(0, 40);
+            // Setting Text is not limited by MaxLength, so the name is cut to MaxLength here.
+            if (nameBox.Text.Length > nameBox.MaxLength) nameBox.Text = nameBox.Text.Substring(0, nameBox.MaxLength);
             string number = AcFolder.UiName(ui, "number") ?? "";
             // Only 1 to 3 digits are accepted; "07" is kept, while "12a" or "1234" leave the box
             // empty.

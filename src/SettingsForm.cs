@@ -27,7 +27,7 @@ namespace Pitlane
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false;
             // Sizes in this constructor are 96-dpi pixels. With Dpi scaling they grow on high-DPI
             // screens, for example by 1.5 at 144 dpi.
-            StartPosition = FormStartPosition.CenterParent; AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+            StartPosition = FormStartPosition.CenterParent; AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new System.Drawing.SizeF(96f, 96f);
             ClientSize = new System.Drawing.Size(660, 330);
 

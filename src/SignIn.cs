@@ -72,12 +72,11 @@ namespace Pitlane
             client.ReceiveTimeout = 5000;
             NetworkStream stream = client.GetStream();
             byte[] buf = new byte[8192];
-            int n;
             var pending = stream.ReadAsync(buf, 0, buf.Length);
             // Only one read of up to 8192 bytes is made. The whole request line must arrive in it
             // within five seconds.
             if (await Task.WhenAny(pending, Task.Delay(5000)).ConfigureAwait(false) != pending) return null;
-            n = pending.Result;
+            int n = pending.Result;
             string request = Encoding.ASCII.GetString(buf, 0, n);
             // Only a GET to /callback gets 200. Every other path gets 404 with the failure page.
             Match match = Regex.Match(request, @"^GET /callback\?([^ ]*) HTTP");

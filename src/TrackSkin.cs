@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.Web.Script.Serialization;
 
 namespace Pitlane
 {
