@@ -502,7 +502,7 @@ namespace Pitlane
             right.Controls.Add(eventInfo);
             right.Controls.Add(eventTitle);
             // The row is added last so it keeps its full height.
-            right.Controls.Add(row);   // added last: Dock=Bottom is processed first, so it keeps its height
+            right.Controls.Add(row);
             split.Panel2.Controls.Add(right);
             page.Controls.Add(split);
             ClearEvent();
@@ -577,7 +577,7 @@ namespace Pitlane
             foreach (Control c in tl.Controls) c.Margin = new Padding(0, 4, 10, 4);
 
             // Shown by RefreshMyLiveries once it knows whether the player owns a team.
-            forLabel.Visible = forCombo.Visible = false;   // only shown for team owners
+            forLabel.Visible = forCombo.Visible = false;
 
             preview = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, BackColor = Theme.Row };
 
@@ -922,7 +922,7 @@ namespace Pitlane
                     updateLink.Text = L.T("Pitlane Client {0} is available: download", info.version);
                     // With newVersion null, the update link opens the website page instead of
                     // updating in place.
-                    newVersion = null;   // point the link at the download page instead
+                    newVersion = null;
                     return;
                 }
                 // wait until any running download or install has finished
@@ -951,7 +951,7 @@ namespace Pitlane
         private async Task SignInOrOut()
         {
             // While a sign-in waits for the browser, the same button cancels it.
-            if (signInCancel != null) { signInCancel.Cancel(); return; }   // cancel the wait
+            if (signInCancel != null) { signInCancel.Cancel(); return; }
             if (me != null)   // sign out on this PC
             {
                 if (MessageBox.Show(L.T("Sign out of Pitlane Client on this PC?"), "Pitlane Client",
@@ -1134,7 +1134,7 @@ namespace Pitlane
 
             // The check ran in the background; if another event was picked meanwhile, this result
             // is dropped so it can't overwrite that event's view.
-            if (Selected != ev) return;   // user clicked another event meanwhile
+            if (Selected != ev) return;
             readiness = r;
             // Keeps the heartbeat's ready flag for this event in step with what the player sees.
             lock (readyMap) readyMap[ev.id] = r.Ready;
@@ -1182,7 +1182,6 @@ namespace Pitlane
             // Only one livery install at a time.
             if (serverLiveriesBusy)
             {
-                // one livery install at a time
                 Status(L.T("Liveries are already being installed in the background, one moment…"));
                 return;
             }
